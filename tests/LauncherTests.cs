@@ -42,14 +42,14 @@ public sealed class LauncherTests : IDisposable
         Directory.Delete(dataHome, true);
     }
 
+    private void Send(string line) => launcher.StandardInput.WriteLine(line);
+
     private string Ask(string line)
     {
-        launcher.StandardInput.WriteLine(line);
+        Send(line);
         Assert.True(responses.TryTake(out var response, TimeSpan.FromSeconds(30)), $"no answer to '{line}'");
         return response;
     }
-
-    private void Send(string line) => launcher.StandardInput.WriteLine(line);
 
     private void Quit()
     {
