@@ -13,6 +13,7 @@ using Xunit;
 public sealed class LauncherTests : IDisposable
 {
     private readonly string dataHome = Directory.CreateTempSubdirectory().FullName;
+    private string Packages => Path.Combine(dataHome, @"AppData\Local", "Packages");
     private readonly BlockingCollection<string> responses = new();
     private readonly ConcurrentQueue<string> errors = new();
     private readonly Process launcher;
@@ -61,7 +62,7 @@ public sealed class LauncherTests : IDisposable
     private string MakePackage()
     {
         var filter = Regex.Match(File.ReadAllText(AppContext.BaseDirectory + "../../../../src/Program.cs"), @"x\.FullName\.Contains\(""(\w+)""\)").Groups[1].Value;
-        var package = Path.Combine(dataHome, @"AppData\Local", "Packages", $"App.{filter}_1");
+        var package = Path.Combine(Packages, $"App.{filter}_1");
         Directory.CreateDirectory(package + @"\LocalState");
         Directory.CreateDirectory(package);
         Directory.SetLastWriteTime(package, DateTime.Now.AddMinutes(1));
@@ -124,7 +125,7 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public void OpenVpnWithoutPackageOrProfileFails()
     {
-        Directory.CreateDirectory(Path.Combine(dataHome, @"AppData\Local", "Packages"));
+        Directory.CreateDirectory(Packages);
         Assert.Equal("response=False", Ask("request=OpenVPN"));
         MakePackage();
         Assert.Equal("response=False", Ask("request=OpenVPN"));
