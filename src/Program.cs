@@ -45,7 +45,7 @@ namespace Launcher
 
         /// <summary>
         /// Main's Task.Run returns once this reaches its first await, and Main then blocks on
-        /// _exitEvent. As async void, a failure in OpenAsync is not seen by Main.
+        /// _exitEvent. As async void, an exception in OpenAsync is not seen by Main.
         /// </summary>
         private static async void ThreadProc()
         {
@@ -56,7 +56,11 @@ namespace Launcher
 
             _ = await BackgroundExecutionManager.RequestAccessAsync();
 
-            _ = await connection.OpenAsync();
+            if (await connection.OpenAsync() != AppServiceConnectionStatus.Success)
+            {
+                _exitEvent.Set();
+                return;
+            }
             // Subscribed only after OpenAsync completes, so a close raised before this line does
             // not set _exitEvent.
             connection.ServiceClosed += Connection_ServiceClosed;
@@ -117,6 +121,7 @@ namespace Launcher
             {
                 openVpnProcess?.Kill();
                 openVpnProcess?.Dispose();
+                openVpnProcess = null;
                 return true;
             }
             catch (Exception ex)
@@ -254,11 +259,10 @@ namespace Launcher
                 // requested over that interface, and on auth failure it retries there without a
                 // console prompt.
                 var managementPath = " --management 127.0.0.1 1357";
-                var tlsCipher = " --tls-cipher \"DEFAULT:@SECLEVEL=0\"";
                 var signalParam = " --management-signal";
                 var passwordParam = " --management-query-passwords";
                 var retryParam = " --auth-retry nointeract";
-                var parameters = cfgPath + managementPath + tlsCipher + signalParam + passwordParam + retryParam;
+                var parameters = cfgPath + managementPath + signalParam + passwordParam + retryParam;
 
                 var openVpnPath = @$"OpenVPN\{architecturPefix}\openvpn.exe";
 
@@ -316,8 +320,7 @@ namespace Launcher
             // from getWinVersion.
             startInfo.Arguments = @$"install driver\{winVersion}\OemVista.inf tap0901";
             startInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory + @$"\OpenVPN\{architecturPefix}";
-            Process proc;
-            proc = new Process { StartInfo = startInfo };
+            using Process proc = new Process { StartInfo = startInfo };
             proc.Start();
 
             // Blocks the request handler until the installer exits. Only exit code 0 counts as

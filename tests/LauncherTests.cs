@@ -116,6 +116,12 @@ public sealed class LauncherTests : IDisposable
         management.ReceiveTimeout = 10000;
         using var reader = new StreamReader(management.GetStream());
         Assert.StartsWith(">INFO:OpenVPN Management Interface", reader.ReadLine());
+        using var writer = new StreamWriter(management.GetStream()) { AutoFlush = true };
+        writer.WriteLine("pid");
+        string line;
+        while (!(line = reader.ReadLine()).StartsWith("SUCCESS: pid=")) { }
+        // OpenSSL's security level stands: weak ciphers, short keys and broken hashes stay refused.
+        Assert.DoesNotContain("SECLEVEL=0", File.ReadAllText($"/proc/{line[13..]}/cmdline"));
 
         Assert.Equal("response=True", Ask("request=Kill"));
         reader.ReadToEnd(); // returns once openvpn has ended and closed the connection; throws after 10 s
