@@ -143,7 +143,7 @@ namespace Launcher
                 string command = "-Command \"Get-NetAdapter | foreach { Enable-NetAdapterBinding -InterfaceAlias $_.Name -ComponentID ms_tcpip6 }\"";
 
                 ProcessStartInfo startInfo = new ProcessStartInfo();
-                startInfo.FileName = getPoweshellPath();
+                startInfo.FileName = getPowershellPath();
                 startInfo.Arguments = command;
                 startInfo.UseShellExecute = false;
                 startInfo.RedirectStandardOutput = true;
@@ -172,7 +172,7 @@ namespace Launcher
                 string command = "-Command \"Get-NetAdapter | foreach { Disable-NetAdapterBinding -InterfaceAlias $_.Name -ComponentID ms_tcpip6 }\"";
 
                 ProcessStartInfo startInfo = new ProcessStartInfo();
-                startInfo.FileName = getPoweshellPath();
+                startInfo.FileName = getPowershellPath();
                 startInfo.Arguments = command;
                 startInfo.UseShellExecute = false;
                 startInfo.RedirectStandardOutput = true;
@@ -252,7 +252,7 @@ namespace Launcher
                     }
                 }
 
-                var architecturPefix = getArchitecturPefix();
+                var architecturePrefix = getArchitecturePrefix();
 
                 var cfgPath = "--config \"" + currentPath + "\"";
                 // Port 1357 on loopback is where the management interface listens. Passwords are
@@ -264,7 +264,7 @@ namespace Launcher
                 var retryParam = " --auth-retry nointeract";
                 var parameters = cfgPath + managementPath + signalParam + passwordParam + retryParam;
 
-                var openVpnPath = @$"OpenVPN\{architecturPefix}\openvpn.exe";
+                var openVpnPath = @$"OpenVPN\{architecturePrefix}\openvpn.exe";
 
                 ProcessStartInfo startInfo = new ProcessStartInfo();
                 startInfo.FileName = openVpnPath;
@@ -291,7 +291,7 @@ namespace Launcher
             Console.WriteLine(outLine.Data);
         }
 
-        private static string getPoweshellPath()
+        private static string getPowershellPath()
         {
             return @"C:\Windows\system32\WindowsPowerShell\v1.0\powershell.exe";
         }
@@ -310,16 +310,16 @@ namespace Launcher
 
         private static bool createTapAdapter()
         {
-            var architecturPefix = getArchitecturPefix();
+            var architecturePrefix = getArchitecturePrefix();
             var winVersion = getWinVersion();
             ProcessStartInfo startInfo;
 
             startInfo = new ProcessStartInfo();
-            startInfo.FileName = @$"OpenVPN\{architecturPefix}\tapinstall.exe";
+            startInfo.FileName = @$"OpenVPN\{architecturePrefix}\tapinstall.exe";
             // The inf path is relative to the WorkingDirectory set below. The driver folder comes
             // from getWinVersion.
             startInfo.Arguments = @$"install driver\{winVersion}\OemVista.inf tap0901";
-            startInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory + @$"\OpenVPN\{architecturPefix}";
+            startInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory + @$"\OpenVPN\{architecturePrefix}";
             using Process proc = new Process { StartInfo = startInfo };
             proc.Start();
 
@@ -333,7 +333,7 @@ namespace Launcher
         /// <summary>
         /// Other architectures give null, which interpolates as an empty path segment.
         /// </summary>
-        private static string getArchitecturPefix()
+        private static string getArchitecturePrefix()
         {
             return RuntimeInformation.ProcessArchitecture switch
             {
