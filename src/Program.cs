@@ -258,11 +258,11 @@ namespace Launcher
                 // Port 1357 on loopback is where the management interface listens. Passwords are
                 // requested over that interface, and on auth failure it retries there without a
                 // console prompt.
-                var managementPath = " --management 127.0.0.1 1357";
+                var managementParam = " --management 127.0.0.1 1357";
                 var signalParam = " --management-signal";
                 var passwordParam = " --management-query-passwords";
                 var retryParam = " --auth-retry nointeract";
-                var parameters = cfgPath + managementPath + signalParam + passwordParam + retryParam;
+                var parameters = cfgPath + managementParam + signalParam + passwordParam + retryParam;
 
                 var openVpnPath = @$"OpenVPN\{architecturePrefix}\openvpn.exe";
 
